@@ -104,6 +104,26 @@ public sealed partial class PnpDeviceEnumerator
     }
 
     /// <summary>
+    /// Calls SetupDiGetDeviceInterfaceDetail again with a buffer of the size learned before, and
+    /// returns the interface's device instance and path. Any failure throws.
+    /// </summary>
+    private static unsafe DeviceEnumInfo GetDeviceInfo(SafeHandle deviceInfoSet, uint requiredSize, SP_DEVICE_INTERFACE_DATA deviceInterfaceData)
+    {
+        fixed (byte* buffer = new byte[requiredSize])
+        {
+            // cbSize is the size of the fixed part, not of the whole buffer.
+            var detail = (SP_DEVICE_INTERFACE_DETAIL_DATA_W*)buffer;
+            detail->cbSize = (uint)Marshal.SizeOf<SP_DEVICE_INTERFACE_DETAIL_DATA_W>();
+            var deviceInstance = new SP_DEVINFO_DATA { cbSize = (uint)Marshal.SizeOf<SP_DEVINFO_DATA>() };
+
+            if (!PInvoke.SetupDiGetDeviceInterfaceDetail(deviceInfoSet, in deviceInterfaceData, detail, requiredSize, null, &deviceInstance))
+                throw new Win32Exception(Marshal.GetLastWin32Error(), nameof(PInvoke.SetupDiGetDeviceInterfaceDetail));
+
+            return new DeviceEnumInfo { DeviceInstance = deviceInstance, DevicePathName = new string(&detail->DevicePath) };
+        }
+    }
+
+    /// <summary>
     /// Keeps a HID interface only if it opens and reports vendor 0x0922 with one of the three
     /// listed product IDs. A null path or an unopenable device gives false instead of an exception.
     /// </summary>

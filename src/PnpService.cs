@@ -79,6 +79,9 @@ public sealed class PnpService : BackgroundService
                     {
                         // GetMessage blocks, so the stopping token is checked only when a message
                         // arrives, and a failure in one message is logged without ending the loop.
+                        // Stopping posts WM_QUIT to this thread, so a stop ends the wait.
+                        var loopThreadId = PInvoke.GetCurrentThreadId();
+                        using var quitOnStop = stoppingToken.Register(() => PInvoke.PostThreadMessage(loopThreadId, WindowsMessages.WM_QUIT, default, default));
                         while (PInvoke.GetMessage(out var m, HWND.Null, 0, 0) && !stoppingToken.IsCancellationRequested)
                         {
                             try
