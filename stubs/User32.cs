@@ -59,7 +59,7 @@ namespace Windows.Win32
         /// </summary>
         public static bool GetMessage(out MSG message, HWND window, uint filterMin, uint filterMax)
         {
-            message = Queues.GetOrAdd(Environment.CurrentManagedThreadId, _ => []).Take();
+            message = QueueOf(Environment.CurrentManagedThreadId).Take();
             return message.message != WM_QUIT;
         }
 
@@ -70,9 +70,11 @@ namespace Windows.Win32
 
         public static bool PostThreadMessage(uint thread, uint message, WPARAM wParam, LPARAM lParam)
         {
-            Queues.GetOrAdd((int)thread, _ => []).Add(new MSG { message = message, wParam = wParam, lParam = lParam });
+            QueueOf((int)thread).Add(new MSG { message = message, wParam = wParam, lParam = lParam });
             return true;
         }
+
+        private static BlockingCollection<MSG> QueueOf(int thread) => Queues.GetOrAdd(thread, _ => []);
 
         internal static HWND NewWindow(WNDPROC procedure)
         {
@@ -85,7 +87,7 @@ namespace Windows.Win32
         internal static void PostMessage(HWND window, uint message, WPARAM wParam, LPARAM lParam)
         {
             if (OpenWindows.TryGetValue(window.Value, out var owner))
-                Queues.GetOrAdd(owner.Thread, _ => []).Add(new MSG { hwnd = window, message = message, wParam = wParam, lParam = lParam });
+                QueueOf(owner.Thread).Add(new MSG { hwnd = window, message = message, wParam = wParam, lParam = lParam });
         }
 
         internal static void BroadcastVolumeArrival(char letter)
