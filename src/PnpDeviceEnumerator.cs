@@ -328,16 +328,14 @@ public sealed partial class PnpDeviceEnumerator
         uint bufferLen;
         // The size excludes the terminator, so the array gets one extra zeroed char that ends the
         // string for new string(char*).
-        PInvoke.CM_Get_Device_ID_Size(&bufferLen, parent, 0);
+        var idRes = PInvoke.CM_Get_Device_ID_Size(&bufferLen, parent, 0);
+        if (idRes != CONFIGRET.CR_SUCCESS) throw new Exception($"ConfMgr error: CM_Get_Device_ID_Size: ({idRes})");
 
         string deviceInstancePathName;
         fixed (char* buffer = new char[(int)bufferLen + 1])
         {
-            PInvoke.CM_Get_Device_IDW(parent, (PWSTR)buffer, bufferLen + 1, 0);
-
-            var lastError = Marshal.GetLastWin32Error();
-            if (lastError != 0)
-                throw new Win32Exception(lastError);
+            idRes = PInvoke.CM_Get_Device_IDW(parent, (PWSTR)buffer, bufferLen + 1, 0);
+            if (idRes != CONFIGRET.CR_SUCCESS) throw new Exception($"ConfMgr error: CM_Get_Device_IDW: ({idRes})");
 
             deviceInstancePathName = new string(buffer);
         }

@@ -85,7 +85,6 @@ namespace Windows.Win32
             if (DeviceTree.IdOf(devInst) is not { } id) return CONFIGRET.CR_NO_SUCH_DEVNODE;
             if (length <= id.Length) return CONFIGRET.CR_BUFFER_SMALL;
             (id + '\0').AsSpan().CopyTo(new Span<char>(buffer.Value, id.Length + 1));
-            Succeed();
             return CONFIGRET.CR_SUCCESS;
         }
 
