@@ -221,61 +221,58 @@ public sealed partial class PnpDeviceEnumerator
 
             foreach (var hidDevice in hidDevices)
             {
-                var hidDevice1 = hidDevice;
+                // Climbs two levels from the HID node, and disks are matched against the node
+                // reached. Either lookup failing aborts the whole enumeration.
+                var res = PInvoke.CM_Get_Parent(out var parent, hidDevice.DeviceInstance.DevInst, 0);
+                if (res != CONFIGRET.CR_SUCCESS) throw new Exception($"ConfMgr error: CM_Get_Parent: ({res})");
+                res = PInvoke.CM_Get_Parent(out var grandParent, parent, 0);
+                if (res != CONFIGRET.CR_SUCCESS) throw new Exception($"ConfMgr error: CM_Get_Parent2: ({res})");
+
+                // All disk interfaces are rescanned for every HID device.
+                var massStorageDevices = EnumDeviceInterfaces(allDeviceInfoSet, PInvoke.GUID_DEVINTERFACE_DISK, device => GrandParentFilter(device, grandParent));
+                _logger.LogDebug("PnpDeviceEnumerator: GetAllFullyEnumeratedHidMsdDevices(): Found {Count} MassStorage devices", massStorageDevices.Count);
+
+                // Only the first matching disk is used.
+                if (massStorageDevices.Count >= 1)
                 {
-                    // Climbs two levels from the HID node, and disks are matched against the node
-                    // reached. Either lookup failing aborts the whole enumeration.
-                    var res = PInvoke.CM_Get_Parent(out var parent, hidDevice1.DeviceInstance.DevInst, 0);
-                    if (res != CONFIGRET.CR_SUCCESS) throw new Exception($"ConfMgr error: CM_Get_Parent: ({res})");
-                    res = PInvoke.CM_Get_Parent(out var grandParent, parent, 0);
-                    if (res != CONFIGRET.CR_SUCCESS) throw new Exception($"ConfMgr error: CM_Get_Parent2: ({res})");
+                    using var h = PInvoke.CreateFile(
+                        massStorageDevices[0].DevicePathName,
+                        0, // not really open for read/write, just send, receive and query with the handle we get
+                        FILE_SHARE_MODE.FILE_SHARE_READ | FILE_SHARE_MODE.FILE_SHARE_WRITE,
+                        null,
+                        FILE_CREATION_DISPOSITION.OPEN_EXISTING,
+                        FILE_FLAGS_AND_ATTRIBUTES.FILE_ATTRIBUTE_NORMAL,
+                        null);
 
-                    // All disk interfaces are rescanned for every HID device.
-                    var massStorageDevices = EnumDeviceInterfaces(allDeviceInfoSet, PInvoke.GUID_DEVINTERFACE_DISK, device => GrandParentFilter(device, grandParent));
-                    _logger.LogDebug("PnpDeviceEnumerator: GetAllFullyEnumeratedHidMsdDevices(): Found {Count} MassStorage devices", massStorageDevices.Count);
-
-                    // Only the first matching disk is used.
-                    if (massStorageDevices.Count >= 1)
+                    if (h.IsInvalid)
                     {
-                        using var h = PInvoke.CreateFile(
-                            massStorageDevices[0].DevicePathName,
-                            0, // not really open for read/write, just send, receive and query with the handle we get
-                            FILE_SHARE_MODE.FILE_SHARE_READ | FILE_SHARE_MODE.FILE_SHARE_WRITE,
-                            null,
-                            FILE_CREATION_DISPOSITION.OPEN_EXISTING,
-                            FILE_FLAGS_AND_ATTRIBUTES.FILE_ATTRIBUTE_NORMAL,
-                            null);
-
-                        if (h.IsInvalid)
-                        {
-                            _logger.LogWarning("CreateFile for '{DevicePathName}' failed", massStorageDevices[0].DevicePathName);
-                            continue;
-                        }
-
-                        // Unlike a failed open, which skips this device, a failed query ends the
-                        // whole enumeration.
-                        if (!GetStorageDeviceNumber(h, out var massStorageDeviceNumber)) throw new Win32Exception(Marshal.GetLastWin32Error());
-
-                        // For example, a disk-type device number 1 gives "E:" if volume E: reports
-                        // the same pair, and null while the disk has no mounted volume.
-                        var massStorageDevicePath = GetDriveLetterForStorageDeviceNumber(massStorageDeviceNumber);
-
-                        if (!string.IsNullOrEmpty(massStorageDevicePath))
-                        {
-                            _logger.LogDebug("PnpDeviceEnumerator: GetAllFullyEnumeratedHidMsdDevices(): found device on {HidPath} and {DriveLetter}",
-                                 hidDevice1.DevicePathName, massStorageDevicePath);
-                            yield return new PnpDeviceInfo { HidPath = hidDevice1.DevicePathName, MsdDrive = massStorageDevicePath };
-                        }
-                        else
-                        {
-                            _logger.LogInformation("GetAllFullyEnumeratedHidMsdDevices(): massStorageDevice for hid {DevicePathName} is not ready, skipped)", hidDevice1.DevicePathName);
-                        }
-
+                        _logger.LogWarning("CreateFile for '{DevicePathName}' failed", massStorageDevices[0].DevicePathName);
                         continue;
                     }
 
-                    _logger.LogInformation("GetAllFullyEnumeratedHidMsdDevices(): massStorageDevice lookup failure for hidDevice {DevicePathName}; waiting; {Count}", hidDevice1.DevicePathName, massStorageDevices.Count);
+                    // Unlike a failed open, which skips this device, a failed query ends the
+                    // whole enumeration.
+                    if (!GetStorageDeviceNumber(h, out var massStorageDeviceNumber)) throw new Win32Exception(Marshal.GetLastWin32Error());
+
+                    // For example, a disk-type device number 1 gives "E:" if volume E: reports
+                    // the same pair, and null while the disk has no mounted volume.
+                    var massStorageDevicePath = GetDriveLetterForStorageDeviceNumber(massStorageDeviceNumber);
+
+                    if (!string.IsNullOrEmpty(massStorageDevicePath))
+                    {
+                        _logger.LogDebug("PnpDeviceEnumerator: GetAllFullyEnumeratedHidMsdDevices(): found device on {HidPath} and {DriveLetter}",
+                             hidDevice.DevicePathName, massStorageDevicePath);
+                        yield return new PnpDeviceInfo { HidPath = hidDevice.DevicePathName, MsdDrive = massStorageDevicePath };
+                    }
+                    else
+                    {
+                        _logger.LogInformation("GetAllFullyEnumeratedHidMsdDevices(): massStorageDevice for hid {DevicePathName} is not ready, skipped)", hidDevice.DevicePathName);
+                    }
+
+                    continue;
                 }
+
+                _logger.LogInformation("GetAllFullyEnumeratedHidMsdDevices(): massStorageDevice lookup failure for hidDevice {DevicePathName}; waiting; {Count}", hidDevice.DevicePathName, massStorageDevices.Count);
             }
         }
         finally
