@@ -51,13 +51,13 @@ public sealed partial class PnpDeviceEnumerator
         // structure.
         var deviceInterfaceData = new SP_DEVICE_INTERFACE_DATA { cbSize = (uint)Marshal.SizeOf(default(SP_DEVICE_INTERFACE_DATA)) };
 
-        var memberIndex = 0;
+        var memberIndex = 0u;
         while (true)
         {
             var result = PInvoke.SetupDiEnumDeviceInterfaces(deviceInfoSet,
                 null,
                 in deviceInterfaceClass,
-                (uint)memberIndex,
+                memberIndex,
                 ref deviceInterfaceData);
 
             if (!result)
@@ -329,7 +329,7 @@ public sealed partial class PnpDeviceEnumerator
         if (idRes != CONFIGRET.CR_SUCCESS) throw new Exception($"ConfMgr error: CM_Get_Device_ID_Size: ({idRes})");
 
         string deviceInstancePathName;
-        fixed (char* buffer = new char[(int)bufferLen + 1])
+        fixed (char* buffer = new char[bufferLen + 1])
         {
             idRes = PInvoke.CM_Get_Device_IDW(parent, (PWSTR)buffer, bufferLen + 1, 0);
             if (idRes != CONFIGRET.CR_SUCCESS) throw new Exception($"ConfMgr error: CM_Get_Device_IDW: ({idRes})");
